@@ -1,0 +1,112 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using dradelor.Database;
+
+namespace ForceField.Controller {
+	public sealed class FFObjectEditor:FFEditor {
+		private FFPersonEditor _owner=null;
+		private FFClassEditor _class=null;
+		private FFObjectEditor _parent=null;
+		private int _parent_id=-1;
+
+		internal FFObjectEditor(FFController Controller):base(Controller) {
+		}
+		internal FFObjectEditor(FFController Controller,int id,int owner_id,int class_id,int parent_id):base(Controller,id) {
+			if(owner_id>0) _owner=Controller.GetPerson(owner_id);
+			_class=Controller.GetClass(class_id);
+			_parent_id=parent_id;
+		}
+		public FFPersonEditor Owner {
+			get {return _owner;}
+			set {
+				Modification=FFModification.Updated;
+				_owner=value;
+			}
+		}
+		public FFClassEditor SecurityClass {
+			get {return _class;}
+			set {
+				Modification=FFModification.Updated;
+				_class=value;
+			}
+		}
+		public FFObjectEditor Parent {
+			get {
+				if(_parent_id==-1) return null;
+				if(_parent==null) {
+					_parent=Controller.GetObject(_parent_id);
+					if(_parent==null) _parent_id=-1;
+				}
+				return _parent;
+			}
+			set {
+				if(value!=null) {
+					for(FFObjectEditor e=value;e!=null;e=e.Parent) if(e==this) throw new ArgumentException("Specified parent or one of its grandparents is this object.");
+				}				
+				_parent=value;				
+				_parent_id=(_parent!=null)?_parent.Id:-1;
+				Modification=FFModification.Updated;
+				
+				// the root object's editor is kept first
+				if(_parent!=null&&_parent.Id==0) {
+					Controller.Editors.Remove(_parent);
+					Controller.Editors.Insert(0,_parent);					
+					_parent.Parent=_parent.Parent;
+				}
+			}
+		}
+		internal override void Update() {
+			IDbCommand cmd=null;			
+			switch(modification) {				
+				case FFModification.Inserted:				
+					if(_class==null) throw new ArgumentException("Object "+id+": no class defined");
+					cmd=Controller.cmdInsertObject;					
+					if(_owner!=null)
+						((SqlCommand)cmd).Parameters["@owner"].Value=_owner.Id;
+					else
+						((SqlCommand)cmd).Parameters["@owner"].Value=System.DBNull.Value;					
+					((SqlCommand)cmd).Parameters["@class"].Value=_class.Id;
+					if(_parent!=null)
+						((SqlCommand)cmd).Parameters["@parent"].Value=_parent.Id;
+					else
+						((SqlCommand)cmd).Parameters["@parent"].Value=System.DBNull.Value;
+					break;
+				case FFModification.Deleted:					
+					if(id==0) {
+						// this is a root object and can not be deleted
+						break;
+					}
+					cmd=Controller.cmdDeleteObject;
+					((SqlCommand)cmd).Parameters["@object_id"].Value=id;
+					break;
+				case FFModification.Updated:
+					if(_class==null) throw new ArgumentException("Object "+id+": no class defined");
+					if(_parent_id==-1)
+						cmd=Controller.cmdUpdateObjectNoParent;
+					else {
+						cmd=Controller.cmdUpdateObject;
+						if(_parent==null)
+							((SqlCommand)cmd).Parameters["@parent"].Value=System.DBNull.Value;
+						else
+							((SqlCommand)cmd).Parameters["@parent"].Value=_parent.Id;
+					}
+					((SqlCommand)cmd).Parameters["@object_id"].Value=id;
+					if(_owner!=null)
+						((SqlCommand)cmd).Parameters["@owner"].Value=_owner.Id;
+					else
+						((SqlCommand)cmd).Parameters["@owner"].Value=System.DBNull.Value;
+					((SqlCommand)cmd).Parameters["@class"].Value=_class.Id;
+					break;
+			}
+			if(cmd!=null) {
+				cmd.Connection=(SqlConnection)Controller.Manager.Connection;
+				using(new DbOpen(Controller.Manager.Connection)) {
+					cmd.ExecuteNonQuery();
+				}
+				id=Convert.ToInt32(((SqlCommand)cmd).Parameters["@object_id"].Value);
+			}
+			base.Update();
+		}
+	}
+}

@@ -1,0 +1,5 @@
+namespace ForceField {
+	public class FFAction:DictionaryEntry {
+		internal FFAction(int id,string name,string description):base(id,name,description) {}
+	}
+}
