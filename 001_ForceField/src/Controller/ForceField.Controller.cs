@@ -366,7 +366,7 @@ namespace ForceField.Controller
 		public FFActionEditor[] GetActions()
 		{
 		    ArrayList actions = new ArrayList();
-		    FFAction[] manag = Manager.GetActions();
+		    FFAction[] manag = (FFAction[])Manager.GetActions();
 		    foreach (FFAction ac in manag)
 		        actions.Add(GetAction(ac));
 		    FFActionEditor[] result = new FFActionEditor[actions.Count];
@@ -449,7 +449,7 @@ namespace ForceField.Controller
 		public FFClassEditor[] GetClasses(bool getExplicit)
 		{
 		    ArrayList classes = new ArrayList();
-		    FFClass[] manag = Manager.GetClasses();
+		    FFClass[] manag = (FFClass[])Manager.GetClasses();
 		    foreach (FFClass sc in manag)
 		    {
 		        if (sc.IsExplicit && !getExplicit)
@@ -496,7 +496,7 @@ namespace ForceField.Controller
 		public FFRoleEditor[] GetRoles()
 		{
 		    ArrayList roles = new ArrayList();
-		    FFRole[] manag = Manager.GetRoles();
+		    FFRole[] manag = (FFRole[])Manager.GetRoles();
 		    foreach (FFRole ro in manag)
 		        roles.Add(GetRole(ro));
 		    FFRoleEditor[] result = new FFRoleEditor[roles.Count];
