@@ -1,7 +1,7 @@
 #!/bin/bash
 # Builds everything, then runs every test under Mono, one at a time; ends with "N passed, N failed".
 cd "$(dirname "$0")/.." || exit 1
-dotnet build Security.slnx -nologo -v q || exit 1
+dotnet build Security.slnx -nologo -v q -clp:ErrorsOnly || exit 1
 log=$(mktemp)
 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
 	tests/bin/Debug/net48/Tests.dll -parallel none -noshadow 2>&1 | tee "$log"

@@ -64,8 +64,8 @@ namespace ForceField
 					config = (FFConfig)ConfigurationSettings.GetConfig("ForceField");
 					if (config == null)
 						throw new FFException("", "Config section incorrect or not defined");
-					Root = GetObjectHandle(config.Root);
 				}
+				Root = GetObjectHandle(config.Root);
 			}
 		}
 
@@ -101,7 +101,15 @@ namespace ForceField
 				throw new FFInvalidAuthenticationStateException(FFAuthenticationState.Authenticated,
 					User.Identity.Name, "There is the user already logged in.");
 
-			FFPerson person = GetPerson(loginName);
+			FFPerson person;
+			try
+			{
+				person = GetPerson(loginName);
+			}
+			catch (FFInvalidUserException)
+			{
+				person = null;
+			}
 			if (person == null)
 			{
 				if (OnLoginFailure != null)
@@ -487,6 +495,7 @@ namespace ForceField
 			{
 				cmd.ExecuteNonQuery();
 			}
+			personsCache.Clear();
 			ReloadRoles();
 			ReloadActions();
 			ReloadClasses();
