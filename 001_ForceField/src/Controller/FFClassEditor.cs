@@ -15,7 +15,9 @@ namespace ForceField.Controller
 		/// </summary>
 		/// <param name="Controller">The controller of the editor</param>
 		internal FFClassEditor(FFController Controller):base(Controller)
-		{}
+		{
+			rules=new FFRuleEditorList(Controller,this);
+		}
 
 		/// <summary>
 		/// Constructs a classs editor associated with an existing database object
@@ -28,6 +30,7 @@ namespace ForceField.Controller
 			
 			name=sclass.Name;
 			description=sclass.Description;
+			isExplicit=sclass.IsExplicit;
 			
 			//Initializing rules
 			SqlCommand cmd=Controller.cmdGetRules;
@@ -108,7 +111,8 @@ namespace ForceField.Controller
 			int refIndex=rules.IndexOf(refRule);
 			if(refIndex==-1)
 				throw new System.ArgumentException("Class rules does not contain given refRule");
-			InsertBefore(rule,refIndex);
+			rule.ClassEditor.Rules.Remove(rule);
+			InsertBefore(rule,rules.IndexOf(refRule));
 		}
 		/// <summary>
 		/// Moves a rule before another specificed rule

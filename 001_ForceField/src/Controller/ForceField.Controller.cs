@@ -506,7 +506,7 @@ namespace ForceField.Controller
 
 		public FFPersonRoleEditor AssignRole(FFPerson person, FFRole role, FFObject context)
 		{
-		    FFPersonRoleEditor pre = new FFPersonRoleEditor(this);
+		    FFPersonRoleEditor pre = new FFPersonRoleEditor(this, person, role, context);
 		    pre.Modification = FFModification.Inserted;
 		    Editors.Add(pre);
 		    return pre;
