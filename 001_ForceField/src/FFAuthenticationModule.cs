@@ -104,7 +104,7 @@ namespace ForceField {
 			}
 			if(app.User.Identity.IsAuthenticated) {
 				// refresh our cookie
-				Ticket ticket=new Ticket(((FFIdentity)app.User.Identity).Person.Id,DateTime.Now.AddMinutes(1.0));
+				Ticket ticket=new Ticket(((FFIdentity)app.User.Identity).Person.Id,DateTime.Now.AddMinutes(FFManager.config.Timeout));
 				HttpCookie cookie=new HttpCookie(FFManager.config.Cookie,this.EncriptCookie(ticket));
 				setCookieDomain(cookie);
 				app.Response.Cookies.Add(cookie);
