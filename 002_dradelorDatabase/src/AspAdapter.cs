@@ -31,6 +31,9 @@ namespace dradelor.Database
 			// so Dispose checks the flag before unsubscribing.
 			if (DbManager.Mode == DbManagerMode.CacheConnections)
 			{
+				// The thread's instance may belong to another application instance, which serves
+				// its requests at the same time: each application instance gets a manager of its own.
+				manager = CachingDbManager.Create();
 				//subscribe for events
 				application.BeginRequest +=new EventHandler(OnBeginRequest);
                 isSubscribed = true;

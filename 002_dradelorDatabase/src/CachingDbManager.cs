@@ -45,6 +45,14 @@ namespace dradelor.Database
 				return _instance;
 			}
 
+			return Create();
+		}
+
+		/// <summary>
+		/// A new manager, made the current thread's instance.
+		/// </summary>
+		static internal DbManager Create()
+		{
 			_instance = new CachingDbManager();
 
 			// Add to instances list
