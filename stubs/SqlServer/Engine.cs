@@ -43,10 +43,7 @@ class Engine
 
 	public Dictionary<string, object> Call(string name, Dictionary<string, object> args, Tds o)
 	{
-		name = name.Substring(name.LastIndexOf('.') + 1).Trim('[', ']');
-		CreateProcedureStatement p;
-		if (!procedures.TryGetValue(name, out p))
-			throw new Exception("Could not find stored procedure '" + name + "'.");
+		CreateProcedureStatement p = Procedure(name);
 		Dictionary<string, object> vars = new Dictionary<string, object>();
 		foreach (ProcedureParameter pp in p.Parameters)
 		{
@@ -58,6 +55,15 @@ class Engine
 			if (Exec(s, vars, o, Tds.DONEINPROC) == Flow.Return)
 				break;
 		return vars;
+	}
+
+	CreateProcedureStatement Procedure(string name)
+	{
+		name = name.Substring(name.LastIndexOf('.') + 1).Trim('[', ']');
+		CreateProcedureStatement p;
+		if (!procedures.TryGetValue(name, out p))
+			throw new Exception("Could not find stored procedure '" + name + "'.");
+		return p;
 	}
 
 	Flow Exec(TSqlStatement s, Dictionary<string, object> vars, Tds o, byte done)
@@ -105,22 +111,20 @@ class Engine
 			case ExecuteStatement ex:
 				ExecutableProcedureReference proc = (ExecutableProcedureReference)ex.ExecuteSpecification.ExecutableEntity;
 				string name = proc.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value;
-				CreateProcedureStatement target;
-				if (!procedures.TryGetValue(name, out target))
-					throw new Exception("Could not find stored procedure '" + name + "'.");
+				CreateProcedureStatement target = Procedure(name);
 				Dictionary<string, object> args = new Dictionary<string, object>();
-				for (int k = 0; k < proc.Parameters.Count; k++)
+				string[] keys = new string[proc.Parameters.Count];
+				for (int k = 0; k < keys.Length; k++)
 				{
 					ExecuteParameter a = proc.Parameters[k];
-					string key = (a.Variable != null ? a.Variable.Name : target.Parameters[k].VariableName.Value).ToLowerInvariant();
-					args[key] = Scalar(a.ParameterValue, vars);
+					keys[k] = (a.Variable != null ? a.Variable.Name : target.Parameters[k].VariableName.Value).ToLowerInvariant();
+					args[keys[k]] = Scalar(a.ParameterValue, vars);
 				}
 				Dictionary<string, object> result = Call(name, args, o);
-				for (int k = 0; k < proc.Parameters.Count; k++)
+				for (int k = 0; k < keys.Length; k++)
 				{
-					ExecuteParameter a = proc.Parameters[k];
-					if (a.IsOutput)
-						vars[((VariableReference)a.ParameterValue).Name.ToLowerInvariant()] = result[(a.Variable != null ? a.Variable.Name : target.Parameters[k].VariableName.Value).ToLowerInvariant()];
+					if (proc.Parameters[k].IsOutput)
+						vars[((VariableReference)proc.Parameters[k].ParameterValue).Name.ToLowerInvariant()] = result[keys[k]];
 				}
 				return Flow.Next;
 			default:

@@ -238,6 +238,8 @@ class TdsType
 
 	bool Text { get { return Code == 0xE7 || Code == 0xA7 || Code == 0xEF || Code == 0xAF; } }
 
+	Encoding Charset { get { return Code == 0xE7 || Code == 0xEF ? Encoding.Unicode : Encoding.Latin1; } }
+
 	public static TdsType Read(BinaryReader r)
 	{
 		TdsType t = new TdsType { Code = r.ReadByte() };
@@ -276,7 +278,7 @@ class TdsType
 			if (n == 0xFFFF) return null;
 			bytes = r.ReadBytes(n);
 		}
-		return (Code == 0xE7 || Code == 0xEF ? Encoding.Unicode : Encoding.Latin1).GetString(bytes);
+		return Charset.GetString(bytes);
 	}
 
 	public void WriteInfo(Tds o)
@@ -297,7 +299,7 @@ class TdsType
 			for (int i = 0; i < Length; i++) o.U8((int)(n >> (8 * i)));
 			return;
 		}
-		byte[] bytes = v == null ? null : (Code == 0xE7 || Code == 0xEF ? Encoding.Unicode : Encoding.Latin1).GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
+		byte[] bytes = v == null ? null : Charset.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
 		if (Length == 0xFFFF)
 		{
 			if (bytes == null) { o.U64(-1); return; }
