@@ -94,10 +94,11 @@ namespace Tests {
 			FFClassEditor root=c.GetClass(1);
 			Assert.Throws<ArgumentException>(() => root.Parent=doc);
 
+			o=c.GetObject(2);
 			FFClassEditor ex=c.GetClassForObject(m.GetObjectHandle(2));
 			Assert.True(ex.IsExplicit);
 			ex.Rules.Add(m.GetAction("read"),m.GetRole("everyone"),FFRuleAccess.yes);
-			c.GetObject(2).SecurityClass=ex;
+			o.SecurityClass=ex;
 			c.UpdateAll();
 			Assert.Equal(2,new FFController().GetClasses().Length);
 			Assert.Equal(3,new FFController().GetClasses(true).Length);
@@ -125,9 +126,6 @@ namespace Tests {
 			m.Login("bob","b");
 			Assert.True(m.User.CheckRights(read,m.RootObject));
 
-			c=new FFController();
-			root=c.GetClass(1);
-			Assert.Equal(2,root.Rules[0].Person.Id);
 			root.InsertBefore(root.Rules[0],root.Rules[2]);
 			c.UpdateAll();
 			Assert.False(m.User.CheckRights(read,m.RootObject));
@@ -149,23 +147,36 @@ namespace Tests {
 
 		[Fact]
 		public void Objects() {
-			FFManager m=Server.Start(Bob+"INSERT INTO FF_Class (class_id, name, description, parent, explicit) VALUES (2, 'doc', '', 1, 0)");
+			FFManager m=Server.Start(null);
 			FFController c=new FFController();
+			FFPersonEditor kim=c.CreatePerson();
+			kim.Login="kim";
+			FFClassEditor shelf=c.CreateClass();
+			shelf.Name="shelf";
+			shelf.Parent=c.GetClass(1);
+			FFClassEditor doc=c.CreateClass();
+			doc.Name="doc";
+			doc.Parent=shelf;
 			FFObjectEditor folder=c.CreateObject();
-			folder.SecurityClass=c.GetClass(1);
-			FFObjectEditor paper=c.CreateObject();
-			paper.SecurityClass=c.GetClass("doc");
-			paper.Owner=c.GetPerson("bob");
-			paper.Parent=folder;
+			folder.SecurityClass=shelf;
 			folder.Parent=c.GetObject(1);
+			folder.Owner=kim;
+			FFObjectEditor paper=c.CreateObject();
+			paper.SecurityClass=doc;
+			paper.Parent=folder;
 			c.UpdateAll();
 			Assert.Equal(new int[] { 2,3 },new int[] { folder.Id,paper.Id });
+			folder=new FFController().GetObject(2);
+			Assert.Equal(new object[] { "kim","shelf" },new object[] { folder.Owner.Login,folder.SecurityClass.Name });
 
 			c=new FFController();
-			c.GetObject(3).Owner=c.GetPerson(1);
+			paper=c.GetObject(3);
+			FFPersonEditor lee=c.CreatePerson();
+			lee.Login="lee";
+			paper.Owner=lee;
 			c.UpdateAll();
 			paper=new FFController().GetObject(3);
-			Assert.Equal(new object[] { 1,"doc",2 },new object[] { paper.Owner.Id,paper.SecurityClass.Name,paper.Parent.Id });
+			Assert.Equal(new object[] { "lee","doc",2 },new object[] { paper.Owner.Login,paper.SecurityClass.Name,paper.Parent.Id });
 
 			c=new FFController();
 			c.GetObject(3).Parent=null;

@@ -126,6 +126,9 @@ namespace ForceField.Controller
 			rule.ClassEditor.Rules.Remove(rule);
 			rules.Insert(refIndex,rule);
 			rule.SetClassEditor(this);
+			// The weights of the class' rules change, so all of them are written again
+			foreach(FFRuleEditor r in rules)
+				r.Modification=FFModification.Updated;
 		}
 
 		/// <summary>

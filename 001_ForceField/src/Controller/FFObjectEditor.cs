@@ -23,6 +23,11 @@ namespace ForceField.Controller {
 			set {
 				Modification=FFModification.Updated;
 				_owner=value;
+				// a new owner is written first, so this object gets its id
+				if(_owner!=null&&_owner.Id==0) {
+					Controller.Editors.Remove(_owner);
+					Controller.Editors.Insert(0,_owner);
+				}
 			}
 		}
 		public FFClassEditor SecurityClass {
@@ -30,6 +35,12 @@ namespace ForceField.Controller {
 			set {
 				Modification=FFModification.Updated;
 				_class=value;
+				// a new class is written first, its own new parents ahead of it
+				if(_class!=null&&_class.Id==0) {
+					Controller.Editors.Remove(_class);
+					Controller.Editors.Insert(0,_class);
+					_class.Parent=_class.Parent;
+				}
 			}
 		}
 		public FFObjectEditor Parent {
@@ -56,6 +67,9 @@ namespace ForceField.Controller {
 					Controller.Editors.Remove(_parent);
 					Controller.Editors.Insert(0,_parent);					
 					_parent.Parent=_parent.Parent;
+					// its new class and owner go ahead of it
+					_parent.SecurityClass=_parent.SecurityClass;
+					_parent.Owner=_parent.Owner;
 				}
 			}
 		}
