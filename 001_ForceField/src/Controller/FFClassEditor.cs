@@ -111,8 +111,10 @@ namespace ForceField.Controller
 			int refIndex=rules.IndexOf(refRule);
 			if(refIndex==-1)
 				throw new System.ArgumentException("Class rules does not contain given refRule");
-			rule.ClassEditor.Rules.Remove(rule);
-			InsertBefore(rule,rules.IndexOf(refRule));
+			// Removing a rule that stands before refRule in this class moves refRule up by one
+			if(rule.ClassEditor==this&&rules.IndexOf(rule)<refIndex)
+				refIndex--;
+			InsertBefore(rule,refIndex);
 		}
 		/// <summary>
 		/// Moves a rule before another specificed rule
