@@ -129,10 +129,13 @@ namespace Tests {
 			root.InsertBefore(root.Rules[0],root.Rules[2]);
 			c.UpdateAll();
 			Assert.False(m.User.CheckRights(read,m.RootObject));
+			root.Rules.Add(read,m.GetRole("owner"),FFRuleAccess.no);
+			root.Rules.Add(read,m.GetPerson("admin"),FFRuleAccess.yes);
+			c.UpdateAll();
 
 			c=new FFController();
 			root=c.GetClass(1);
-			Assert.Equal(new string[] { "editor",null,"everyone" },new string[] { root.Rules[0].Role.Name,null,root.Rules[2].Role.Name });
+			Assert.Equal(new string[] { "editor",null,"everyone","owner" },new string[] { root.Rules[0].Role.Name,null,root.Rules[2].Role.Name,root.Rules[3].Role.Name });
 			Assert.Equal(2,root.Rules[1].Person.Id);
 			root.Rules[2].Access=FFRuleAccess.no;
 			root.Rules[0].Delete();
@@ -141,7 +144,7 @@ namespace Tests {
 			m.Logout();
 			Assert.False(m.User.CheckRights(read,m.RootObject));
 			root=new FFController().GetClass(1);
-			Assert.Equal(2,root.Rules.Count);
+			Assert.Equal(4,root.Rules.Count);
 			Assert.Equal(FFRuleAccess.no,root.Rules[1].Access);
 		}
 

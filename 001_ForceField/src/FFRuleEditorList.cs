@@ -19,6 +19,9 @@ namespace Controller {
 			r.Modification=FFModification.Inserted;
 			Controller.Editors.Add(r);			
 			Append(r);
+			// Appending raises the weights of the earlier rules, so all of them are written again
+			foreach(FFRuleEditor item in list)
+				item.Modification=FFModification.Updated;
 			return r;
 		}
 		public FFRuleEditor Add(FFAction action,FFPerson person,FFRuleAccess access) {
