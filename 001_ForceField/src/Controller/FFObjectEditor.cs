@@ -9,7 +9,6 @@ namespace ForceField.Controller {
 		private FFClassEditor _class=null;
 		private FFObjectEditor _parent=null;
 		private int _parent_id=-1;
-		private bool _parentAssigned=false;
 
 		internal FFObjectEditor(FFController Controller):base(Controller) {
 		}
@@ -45,7 +44,6 @@ namespace ForceField.Controller {
 		}
 		public FFObjectEditor Parent {
 			get {
-				_parentAssigned=true;
 				if(_parent_id==-1) return null;
 				if(_parent==null) {
 					_parent=Controller.GetObject(_parent_id);
@@ -59,7 +57,6 @@ namespace ForceField.Controller {
 				}				
 				_parent=value;				
 				_parent_id=(_parent!=null)?_parent.Id:-1;
-				_parentAssigned=true;
 				Modification=FFModification.Updated;
 				
 				// the root object's editor is kept first
@@ -99,8 +96,8 @@ namespace ForceField.Controller {
 					break;
 				case FFModification.Updated:
 					if(_class==null) throw new ArgumentException("Object "+id+": no class defined");
-					// the parent is written only if it was read or set
-					if(!_parentAssigned)
+					// a parent that was never loaded is left as it is
+					if(_parent==null&&_parent_id!=-1)
 						cmd=Controller.cmdUpdateObjectNoParent;
 					else {
 						cmd=Controller.cmdUpdateObject;
