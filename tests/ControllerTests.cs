@@ -1,4 +1,5 @@
 using System;
+using dradelor.Database;
 using ForceField;
 using ForceField.Controller;
 using Xunit;
@@ -110,6 +111,11 @@ namespace Tests {
 			c.UpdateAll();
 			Assert.Equal(2,new FFController().GetClasses().Length);
 			Assert.True(m.User.CheckRights(m.GetAction("read"),m.GetObjectHandle(2)));
+			using(new DbOpen(m.Connection)) {
+				c=new FFController();
+				Assert.Equal("doc",c.GetClass("doc").Name);
+				Assert.Equal(ex.Id,c.GetObject(2).SecurityClass.Id);
+			}
 		}
 
 		[Fact]
@@ -201,8 +207,10 @@ namespace Tests {
 			c.UpdateAll();
 
 			c=new FFController();
-			Assert.Single(c.GetAssignments(m.GetPerson("bob"),null,null));
-			Assert.Equal(2,c.GetAssignments(null,m.GetRole("editor"),null).Length);
+			using(new DbOpen(m.Connection)) {
+				Assert.Single(c.GetAssignments(m.GetPerson("bob"),null,null));
+				Assert.Equal(2,c.GetAssignments(null,m.GetRole("editor"),null).Length);
+			}
 			FFPersonRoleEditor[] at=c.GetAssignments(null,null,m.GetObjectHandle(2));
 			Assert.Equal(new object[] { "bob","editor",2 },new object[] { at[0].Person.Login,at[0].Role.Name,at[0].Context.Id });
 			at[0].Delete();

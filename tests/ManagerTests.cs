@@ -63,8 +63,10 @@ namespace Tests {
 			XmlDocument doc=new XmlDocument();
 			doc.LoadXml("<ForceField connection='c' />");
 			FFConfig cfg=(FFConfig)new FFConfigurator().Create(null,null,doc.DocumentElement);
-			Assert.Equal(new object[] { ".FF_ticket",null,"CHANGEME",1,(short)15,"redirect","" },
-				new object[] { cfg.Cookie,cfg.CookieScope,cfg.SecretKey,cfg.Root,cfg.Timeout,cfg.RedirectCookie,cfg.LoginUrl });
+			Assert.Equal(new object[] { ".FF_ticket",null,1,(short)15,"redirect","" },
+				new object[] { cfg.Cookie,cfg.CookieScope,cfg.Root,cfg.Timeout,cfg.RedirectCookie,cfg.LoginUrl });
+			// without a secretKey each process makes its own, so no key is known beforehand
+			Assert.NotEqual(cfg.SecretKey,((FFConfig)new FFConfigurator().Create(null,null,doc.DocumentElement)).SecretKey);
 			doc.LoadXml("<ForceField cookie='k' cookieScope='domain' secretKey='s' schemaRoot='5' timeout='30' loginUrl='/in' redirectCookie='r' />");
 			cfg=(FFConfig)new FFConfigurator().Create(null,null,doc.DocumentElement);
 			Assert.Equal(new object[] { "k","domain","s",5,(short)30,"r","/in" },
@@ -118,10 +120,12 @@ namespace Tests {
 			Assert.Equal("doc",m.GetClass(2).Name);
 			Assert.Equal(3,m.GetClass("blank").Id);
 			Assert.Equal(3,m.GetClasses().Length);
-			Assert.Throws<FFInvalidUserException>(() => m.GetPerson("nobody"));
 
 			Server.Scalar("insert into FF_Person (person_id, login, password, locked) values (4, 'dave', 'd', 0)");
-			Assert.Throws<ArgumentException>(() => m.GetPerson("dave"));
+			using(new DbOpen(m.Connection)) {
+				Assert.Throws<FFInvalidUserException>(() => m.GetPerson("nobody"));
+				Assert.Throws<ArgumentException>(() => m.GetPerson("dave"));
+			}
 			Assert.Throws<ArgumentException>(() => m.GetPerson(4));
 		}
 

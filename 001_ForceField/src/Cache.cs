@@ -20,32 +20,36 @@ namespace ForceField {
 		private static object _locker=new object();
 		public void Clear() {
 			lock(_locker) {
-				cache.Clear();
+				if(cache!=null) cache.Clear();
 				cache=null;
 			}
 		}
 		public object this[string name] {
 			get {
-				if(cache!=null) return cache[name];
+				Hashtable c=cache; // read once: Clear may drop the field meanwhile
+				if(c!=null) return c[name];
 				return null;
 			}
 		}	
 		public object this[int id] {
 			get {
-				if(cache!=null) return cache[id];
+				Hashtable c=cache;
+				if(c!=null) return c[id];
 				return null;
 			}
 		}
 
 		public ICollection Values {
 			get {
-				if(cache!=null) return cache.Values;
+				Hashtable c=cache;
+				if(c!=null) return c.Values;
 				return null;
 			}
 		}
 		public ICollection Keys {
 			get {
-				if(cache!=null) return cache.Keys;
+				Hashtable c=cache;
+				if(c!=null) return c.Keys;
 				return null;
 			}
 		}

@@ -140,7 +140,12 @@ namespace ForceField {
 		}
 
 		protected Ticket DecriptCookie(string cookie) {
-			byte[] data=Convert.FromBase64String(cookie);
+			byte[] data;
+			try {
+				data=Convert.FromBase64String(cookie);
+			} catch(FormatException) {
+				return Ticket.Null;
+			}
 			int ivLength=cipher.BlockSize/8;
 			if(data.Length<ivLength+MacLength) return Ticket.Null;
 			byte[] tag;

@@ -14,7 +14,12 @@ namespace ForceField {
 			if(cfg.CookieScope.Length==0) cfg.CookieScope=null;
 
 			cfg.SecretKey=((XmlElement)section).GetAttribute("secretKey");
-			if(cfg.SecretKey.Length==0) cfg.SecretKey="CHANGEME";
+			if(cfg.SecretKey.Length==0) {
+				// no key set: a random one for this process, so its tickets end when it stops
+				byte[] key=new byte[48];
+				new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes(key);
+				cfg.SecretKey=System.Convert.ToBase64String(key);
+			}
 			
 			string root=((XmlElement)section).GetAttribute("schemaRoot");
 			if(root.Length>0) cfg.Root=System.Convert.ToInt32(root); else cfg.Root=1;

@@ -208,7 +208,10 @@ namespace ForceField
 			{
 				SqlDataReader dr = cmdGetPerson.ExecuteReader();
 				if (!dr.Read())
+				{
+					dr.Close();
 					throw new FFInvalidUserException(login, "There is no person with specified login name or id.");
+				}
 				int pid = 0;
 				if (!dr.IsDBNull(0))
 					pid = dr.GetInt32(0);
@@ -222,7 +225,8 @@ namespace ForceField
 				if (!dr.IsDBNull(3))
 					lo = dr.GetBoolean(3);
 				per = new FFPerson(pid, l, p, lo);
-				AddPersonToCache(per);
+				// the cache keeps its own copy, as a cache hit hands out a copy
+				AddPersonToCache((FFPerson)per.Clone());
 				dr.Close();
 			}
 			return per;
@@ -248,7 +252,7 @@ namespace ForceField
 
 		// Roles managing
 
-		internal void LoadRolesCache()
+		internal RolesCache LoadRolesCache()
 		{
 			lock(_locker)
 			{
@@ -257,26 +261,25 @@ namespace ForceField
 					rolesCache = new RolesCache();
 					rolesCache.Load(this);
 				}
+				// callers keep to the cache returned here, even if another thread drops rolesCache meanwhile
+				return rolesCache;
 			}
 		}
 
 		public FFRole GetRole(string name)
 		{
-			LoadRolesCache();
-			return (FFRole)rolesCache[name];
+			return (FFRole)LoadRolesCache()[name];
 		}
 
 		public FFRole GetRole(int id)
 		{
-			LoadRolesCache();
-			return (FFRole)rolesCache[id];
+			return (FFRole)LoadRolesCache()[id];
 		}
 
 		public Array GetRoles()
 		{
-			LoadRolesCache();
 			ArrayList rs = new ArrayList();
-			foreach(FFRole role in rolesCache.Values)
+			foreach(FFRole role in LoadRolesCache().Values)
 				if (!rs.Contains(role))
 					rs.Add(role);
 			Array res = Array.CreateInstance(typeof(FFRole), rs.Count);
@@ -291,7 +294,7 @@ namespace ForceField
 
 		// Actions managing
 
-		private void LoadActionsCache()
+		private ActionsCache LoadActionsCache()
 		{
 			lock (_locker)
 			{
@@ -300,26 +303,25 @@ namespace ForceField
 					actionsCache = new ActionsCache();
 					actionsCache.Load(this);
 				}
+				// callers keep to the cache returned here, even if another thread drops actionsCache meanwhile
+				return actionsCache;
 			}
 		}
 
 		public FFAction GetAction(string name)
 		{
-			LoadActionsCache();
-			return (FFAction)actionsCache[name];
+			return (FFAction)LoadActionsCache()[name];
 		}
 
 		public FFAction GetAction(int id)
 		{
-			LoadActionsCache();
-			return (FFAction)actionsCache[id];
+			return (FFAction)LoadActionsCache()[id];
 		}
 
 		public Array GetActions()
 		{
-			LoadActionsCache();
 			ArrayList rs = new ArrayList();
-			foreach(FFAction role in actionsCache.Values)
+			foreach(FFAction role in LoadActionsCache().Values)
 				if (!rs.Contains(role))
 					rs.Add(role);
 			Array res = Array.CreateInstance(typeof(FFAction), rs.Count);
@@ -333,7 +335,7 @@ namespace ForceField
 		}
 
 		// Classes managing
-		private void LoadClassesCache()
+		private ClassesCache LoadClassesCache()
 		{
 			lock(_locker)
 			{
@@ -342,26 +344,25 @@ namespace ForceField
 					classesCache = new ClassesCache();
 					classesCache.Load(this);
 				}
+				// callers keep to the cache returned here, even if another thread drops classesCache meanwhile
+				return classesCache;
 			}
 		}
 
 		public FFClass GetClass(string name)
 		{
-			LoadClassesCache();
-			return (FFClass)classesCache[name];
+			return (FFClass)LoadClassesCache()[name];
 		}
 
 		public FFClass GetClass(int id)
 		{
-			LoadClassesCache();
-			return (FFClass)classesCache[id];
+			return (FFClass)LoadClassesCache()[id];
 		}
 
 		public Array GetClasses()
 		{
-			LoadClassesCache();
 			ArrayList rs = new ArrayList();
-			foreach(FFClass cls in classesCache.Values)
+			foreach(FFClass cls in LoadClassesCache().Values)
 				if (!rs.Contains(cls))
 					rs.Add(cls);
 			Array res = Array.CreateInstance(typeof(FFClass), rs.Count);

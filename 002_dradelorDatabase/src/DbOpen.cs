@@ -14,12 +14,14 @@ namespace dradelor.Database
 		private IDbConnection	_connection;
 		private bool			_wasOpened = false;
 		private bool			_disposed = false;
+		// the mode this block was opened in, which Dispose keeps to if Configure changes it meanwhile
+		private bool			_multi = _multiOpen;
 
 		public DbOpen(IDbConnection connection)
 		{
 			// In caching mode only a closed connection is opened, and only then closed later, so
 			// nested blocks leave an outer open intact.
-			if (_multiOpen)
+			if (_multi)
 			{
 				if (connection.State == ConnectionState.Closed)
 				{
@@ -38,7 +40,7 @@ namespace dradelor.Database
 
 		public void Dispose()
 		{
-			if (_multiOpen)
+			if (_multi)
 			{
 				// Repeated Dispose calls do nothing.
 				if (_disposed)

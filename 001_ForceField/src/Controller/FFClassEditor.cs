@@ -69,6 +69,7 @@ namespace ForceField.Controller
 						data.access=FFRuleAccess.inherited;
 					data_list.Add(data);
 				}
+				reader.Close();
 			}
 			
 			rules=new FFRuleEditorList(Controller,this);

@@ -563,6 +563,7 @@ namespace ForceField.Controller
 		            pd.context = d.GetInt32(2);
 		            roles.Add(pd);
 		        }
+		        d.Close();
 		    }
 		    FFPersonRoleEditor[] result = new FFPersonRoleEditor[roles.Count];
 		    for (int i = 0; i < roles.Count; i++)
@@ -608,13 +609,14 @@ namespace ForceField.Controller
 		    cmd.Connection = (SqlConnection)Manager.Connection;
 		    int owner, cl, parent;
 		    using (DbOpen dbo = new DbOpen(Manager.Connection))
-		    {SqlDataReader d = cmd.ExecuteReader();
+		    using (SqlDataReader d = cmd.ExecuteReader())
+		    {
 		        if (!d.Read())
 		            return null;
-		        // NULL owner and NULL parent are both stored as -1. The class column is read
-		        // without a null check.
+		        // NULL owner and NULL parent are both stored as -1. A NULL class is read as 0,
+		        // which no class has, so the editor gets no class, as GetClassForObject does.
 		        if (d[0] == DBNull.Value) owner = -1; else owner = d.GetInt32(0);
-		        cl = d.GetInt32(1);
+		        if (d[1] == DBNull.Value) cl = 0; else cl = d.GetInt32(1);
 		        if (d[2] == DBNull.Value) parent = -1; else parent = d.GetInt32(2);
 		    }
 		    FFObjectEditor result = new FFObjectEditor(this, id, 
