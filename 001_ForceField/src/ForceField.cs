@@ -169,10 +169,7 @@ namespace ForceField
 				per = (FFPerson)personsCache[id];
 
 			if (per != null)
-			{
-				per = (FFPerson)per.Clone();
-				return per;
-			}
+				return (FFPerson)per.Clone();
 			SqlCommand cmdGetPerson; 
 			if (login != null)
 			{
@@ -212,19 +209,19 @@ namespace ForceField
 					dr.Close();
 					throw new FFInvalidUserException(login, "There is no person with specified login name or id.");
 				}
-				int pid = 0;
+				int personId = 0;
 				if (!dr.IsDBNull(0))
-					pid = dr.GetInt32(0);
-				string l = "";
+					personId = dr.GetInt32(0);
+				string loginName = "";
 				if (!dr.IsDBNull(1))
-					l = dr.GetString(1);
-				string p = "";
+					loginName = dr.GetString(1);
+				string password = "";
 				if (!dr.IsDBNull(2))
-					p = dr.GetString(2);
-				bool lo = false;
+					password = dr.GetString(2);
+				bool locked = false;
 				if (!dr.IsDBNull(3))
-					lo = dr.GetBoolean(3);
-				per = new FFPerson(pid, l, p, lo);
+					locked = dr.GetBoolean(3);
+				per = new FFPerson(personId, loginName, password, locked);
 				// the cache keeps its own copy, as a cache hit hands out a copy
 				AddPersonToCache((FFPerson)per.Clone());
 				dr.Close();
@@ -321,9 +318,9 @@ namespace ForceField
 		public Array GetActions()
 		{
 			ArrayList rs = new ArrayList();
-			foreach(FFAction role in LoadActionsCache().Values)
-				if (!rs.Contains(role))
-					rs.Add(role);
+			foreach(FFAction action in LoadActionsCache().Values)
+				if (!rs.Contains(action))
+					rs.Add(action);
 			Array res = Array.CreateInstance(typeof(FFAction), rs.Count);
 			rs.CopyTo(res);
 			return res;
@@ -679,8 +676,7 @@ namespace ForceField
 
 		public object Clone()
 		{
-			FFPerson res = (FFPerson)base.MemberwiseClone();
-			return res;
+			return base.MemberwiseClone();
 		}
 	}
 
@@ -784,7 +780,7 @@ namespace ForceField
 			roleName = roleName.ToLower(CultureInfo.CurrentCulture);
 			string key = ((FFObject)contextStack.Peek()).Id.ToString() + ":" + roleName;
 			if (roles.Contains(key))
-				if ((bool)roles[key]) return true; else return false;
+				return (bool)roles[key];
 			FFRole role = core.GetRole(roleName);
 			if (role == null)
 				return false;
