@@ -159,7 +159,6 @@ namespace ForceField {
 			Array.Copy(data,0,iv,0,ivLength);
 			MemoryStream buffer=new MemoryStream(data,ivLength,data.Length-ivLength-MacLength);
 			CryptoStream s=new CryptoStream(buffer,cipher.CreateDecryptor(cipher.Key,iv),CryptoStreamMode.Read);
-			StreamReader reader=new StreamReader(s);			
 			byte[] res=new byte[8];
 			try {
 				if(s.Read(res,0,8)==8) {
@@ -179,8 +178,7 @@ namespace ForceField {
 				return Ticket.Null;
 			}
 			s.Close();
-			Ticket ticket=new Ticket(res);			
-			return ticket;
+			return new Ticket(res);
 		}
 		protected string EncriptCookie(Ticket ticket) {
 			cipher.GenerateIV();
@@ -199,8 +197,7 @@ namespace ForceField {
 			byte[] signed=new byte[data.Length+tag.Length];
 			Array.Copy(data,0,signed,0,data.Length);
 			Array.Copy(tag,0,signed,data.Length,tag.Length);
-			string res=Convert.ToBase64String(signed);			
-			return res;
+			return Convert.ToBase64String(signed);
 		}
 	}
 }
