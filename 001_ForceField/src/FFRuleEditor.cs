@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using dradelor.Database;
 
@@ -64,45 +63,45 @@ namespace Controller {
 			base.Delete();
 		}
 		internal override void Update() {
-			IDbCommand cmd=null;
+			SqlCommand cmd=null;
 			switch(modification) {				
 				case FFModification.Inserted:                                        
 					cmd=Controller.cmdInsertRule;					
-					((SqlCommand)cmd).Parameters["@class_id"].Value=clsed.Id;
-					((SqlCommand)cmd).Parameters["@action_id"].Value=action.Id;
+					cmd.Parameters["@class_id"].Value=clsed.Id;
+					cmd.Parameters["@action_id"].Value=action.Id;
 					if(person!=null)
-						((SqlCommand)cmd).Parameters["@person_id"].Value=person.Id;
+						cmd.Parameters["@person_id"].Value=person.Id;
 					else
-						((SqlCommand)cmd).Parameters["@person_id"].Value=System.DBNull.Value;
+						cmd.Parameters["@person_id"].Value=System.DBNull.Value;
 					if(role!=null)
-						((SqlCommand)cmd).Parameters["@role_id"].Value=role.Id;
+						cmd.Parameters["@role_id"].Value=role.Id;
 					else
-						((SqlCommand)cmd).Parameters["@role_id"].Value=System.DBNull.Value;
-					((SqlCommand)cmd).Parameters["@access"].Value=access;
-					((SqlCommand)cmd).Parameters["@weight"].Value=Weight;
+						cmd.Parameters["@role_id"].Value=System.DBNull.Value;
+					cmd.Parameters["@access"].Value=access;
+					cmd.Parameters["@weight"].Value=Weight;
 					break;
 				case FFModification.Deleted:					
 					if(id==0) {
 						break;
 					}
 					cmd=Controller.cmdDeleteRule;
-					((SqlCommand)cmd).Parameters["@rule_id"].Value=id;
+					cmd.Parameters["@rule_id"].Value=id;
 					break;
 				case FFModification.Updated:                    
 					cmd=Controller.cmdUpdateRule;					
-					((SqlCommand)cmd).Parameters["@rule_id"].Value=id;					
-					((SqlCommand)cmd).Parameters["@class_id"].Value=clsed.Id;
-					((SqlCommand)cmd).Parameters["@action_id"].Value=action.Id;
+					cmd.Parameters["@rule_id"].Value=id;					
+					cmd.Parameters["@class_id"].Value=clsed.Id;
+					cmd.Parameters["@action_id"].Value=action.Id;
 					if(person!=null)
-						((SqlCommand)cmd).Parameters["@person_id"].Value=person.Id;
+						cmd.Parameters["@person_id"].Value=person.Id;
 					else
-						((SqlCommand)cmd).Parameters["@person_id"].Value=System.DBNull.Value;
+						cmd.Parameters["@person_id"].Value=System.DBNull.Value;
 					if(role!=null)
-						((SqlCommand)cmd).Parameters["@role_id"].Value=role.Id;
+						cmd.Parameters["@role_id"].Value=role.Id;
 					else
-						((SqlCommand)cmd).Parameters["@role_id"].Value=System.DBNull.Value;
-					((SqlCommand)cmd).Parameters["@access"].Value=access;
-					((SqlCommand)cmd).Parameters["@weight"].Value=Weight;
+						cmd.Parameters["@role_id"].Value=System.DBNull.Value;
+					cmd.Parameters["@access"].Value=access;
+					cmd.Parameters["@weight"].Value=Weight;
 					break;
 			}
 			if(cmd!=null) {
@@ -110,7 +109,7 @@ namespace Controller {
 				using(new DbOpen(Controller.Manager.Connection)) {
 					cmd.ExecuteNonQuery();
 				}
-				id=Convert.ToInt32(((SqlCommand)cmd).Parameters["@rule_id"].Value);
+				id=Convert.ToInt32(cmd.Parameters["@rule_id"].Value);
 			}			
 			base.Update();
 		}	

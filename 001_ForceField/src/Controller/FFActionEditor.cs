@@ -107,7 +107,7 @@ namespace ForceField.Controller
 				}
 				// Reads @action_id back after execution; for an insert this picks up the new key,
 				// for update and delete it returns the id that was set.
-				id=Convert.ToInt32((cmd.Parameters["@action_id"].Value));
+				id=Convert.ToInt32(cmd.Parameters["@action_id"].Value);
 			}
 			// Runs even when no command was executed, so the state still advances to None or the
 			// id is cleared.

@@ -314,7 +314,7 @@ namespace ForceField.Controller
 					cmd.ExecuteNonQuery();
 				}
 				// Reads @class_id back, giving the new key after an insert.
-				id=System.Convert.ToInt32((cmd.Parameters["@class_id"].Value));
+				id=System.Convert.ToInt32(cmd.Parameters["@class_id"].Value);
 			}
 			base.Update();
 		}

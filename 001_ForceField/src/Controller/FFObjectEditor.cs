@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using dradelor.Database;
 
@@ -71,20 +70,20 @@ namespace ForceField.Controller {
 			}
 		}
 		internal override void Update() {
-			IDbCommand cmd=null;			
+			SqlCommand cmd=null;			
 			switch(modification) {				
 				case FFModification.Inserted:				
 					if(_class==null) throw new ArgumentException("Object "+id+": no class defined");
 					cmd=Controller.cmdInsertObject;					
 					if(_owner!=null)
-						((SqlCommand)cmd).Parameters["@owner"].Value=_owner.Id;
+						cmd.Parameters["@owner"].Value=_owner.Id;
 					else
-						((SqlCommand)cmd).Parameters["@owner"].Value=System.DBNull.Value;					
-					((SqlCommand)cmd).Parameters["@class"].Value=_class.Id;
+						cmd.Parameters["@owner"].Value=System.DBNull.Value;					
+					cmd.Parameters["@class"].Value=_class.Id;
 					if(_parent!=null)
-						((SqlCommand)cmd).Parameters["@parent"].Value=_parent.Id;
+						cmd.Parameters["@parent"].Value=_parent.Id;
 					else
-						((SqlCommand)cmd).Parameters["@parent"].Value=System.DBNull.Value;
+						cmd.Parameters["@parent"].Value=System.DBNull.Value;
 					break;
 				case FFModification.Deleted:					
 					if(id==0) {
@@ -92,7 +91,7 @@ namespace ForceField.Controller {
 						break;
 					}
 					cmd=Controller.cmdDeleteObject;
-					((SqlCommand)cmd).Parameters["@object_id"].Value=id;
+					cmd.Parameters["@object_id"].Value=id;
 					break;
 				case FFModification.Updated:
 					if(_class==null) throw new ArgumentException("Object "+id+": no class defined");
@@ -102,16 +101,16 @@ namespace ForceField.Controller {
 					else {
 						cmd=Controller.cmdUpdateObject;
 						if(_parent==null)
-							((SqlCommand)cmd).Parameters["@parent"].Value=System.DBNull.Value;
+							cmd.Parameters["@parent"].Value=System.DBNull.Value;
 						else
-							((SqlCommand)cmd).Parameters["@parent"].Value=_parent.Id;
+							cmd.Parameters["@parent"].Value=_parent.Id;
 					}
-					((SqlCommand)cmd).Parameters["@object_id"].Value=id;
+					cmd.Parameters["@object_id"].Value=id;
 					if(_owner!=null)
-						((SqlCommand)cmd).Parameters["@owner"].Value=_owner.Id;
+						cmd.Parameters["@owner"].Value=_owner.Id;
 					else
-						((SqlCommand)cmd).Parameters["@owner"].Value=System.DBNull.Value;
-					((SqlCommand)cmd).Parameters["@class"].Value=_class.Id;
+						cmd.Parameters["@owner"].Value=System.DBNull.Value;
+					cmd.Parameters["@class"].Value=_class.Id;
 					break;
 			}
 			if(cmd!=null) {
@@ -119,7 +118,7 @@ namespace ForceField.Controller {
 				using(new DbOpen(Controller.Manager.Connection)) {
 					cmd.ExecuteNonQuery();
 				}
-				id=Convert.ToInt32(((SqlCommand)cmd).Parameters["@object_id"].Value);
+				id=Convert.ToInt32(cmd.Parameters["@object_id"].Value);
 			}
 			base.Update();
 		}

@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using dradelor.Database;
 
@@ -38,13 +37,13 @@ namespace ForceField.Controller {
 			}
 		}
 		internal override void Update() {
-			IDbCommand cmd=null;
+			SqlCommand cmd=null;
 			switch(modification) {
 				case FFModification.Inserted:
 					cmd=Controller.cmdInsertPerson;					
-					((SqlCommand)cmd).Parameters["@login"].Value=_login;
-					((SqlCommand)cmd).Parameters["@password"].Value=_password;
-					((SqlCommand)cmd).Parameters["@locked"].Value=_locked;										
+					cmd.Parameters["@login"].Value=_login;
+					cmd.Parameters["@password"].Value=_password;
+					cmd.Parameters["@locked"].Value=_locked;										
 					break;
 				case FFModification.Deleted:					
 					if(id==0) {
@@ -52,14 +51,14 @@ namespace ForceField.Controller {
 						break;
 					}
 					cmd=Controller.cmdDeletePerson;
-					((SqlCommand)cmd).Parameters["@person_id"].Value=id;
+					cmd.Parameters["@person_id"].Value=id;
 					break;
 				case FFModification.Updated:
 					cmd=Controller.cmdUpdatePerson;
-					((SqlCommand)cmd).Parameters["@person_id"].Value=id;
-					((SqlCommand)cmd).Parameters["@login"].Value=_login;
-					((SqlCommand)cmd).Parameters["@password"].Value=_password;
-					((SqlCommand)cmd).Parameters["@locked"].Value=_locked;
+					cmd.Parameters["@person_id"].Value=id;
+					cmd.Parameters["@login"].Value=_login;
+					cmd.Parameters["@password"].Value=_password;
+					cmd.Parameters["@locked"].Value=_locked;
 					break;
 			}
 			if(cmd!=null) {
@@ -67,7 +66,7 @@ namespace ForceField.Controller {
 				using(new DbOpen(Controller.Manager.Connection)) {
 					cmd.ExecuteNonQuery();
 				}
-				id=Convert.ToInt32(((SqlCommand)cmd).Parameters["@person_id"].Value);
+				id=Convert.ToInt32(cmd.Parameters["@person_id"].Value);
 			}
 			base.Update();
 		}

@@ -1,4 +1,3 @@
-using System.Data;
 using System.Data.SqlClient;
 using dradelor.Database;
 
@@ -25,7 +24,7 @@ namespace ForceField.Controller {
 			get {return context;}
 		}
 		internal override void Update() {
-			IDbCommand cmd=null;
+			SqlCommand cmd=null;
 			switch(modification) {				
 				case FFModification.Inserted:                                        
 					cmd=Controller.cmdInsertPersonRole;					
@@ -38,9 +37,9 @@ namespace ForceField.Controller {
 					break;
 			}
 			if(cmd!=null) {				
-				((SqlCommand)cmd).Parameters["@person"].Value=person.Id;
-				((SqlCommand)cmd).Parameters["@role"].Value=role.Id;
-				((SqlCommand)cmd).Parameters["@context"].Value=context.Id;
+				cmd.Parameters["@person"].Value=person.Id;
+				cmd.Parameters["@role"].Value=role.Id;
+				cmd.Parameters["@context"].Value=context.Id;
 				cmd.Connection=(SqlConnection)Controller.Manager.Connection;
 				using(new DbOpen(Controller.Manager.Connection)) {
 					cmd.ExecuteNonQuery();

@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Data.SqlClient;
 using dradelor.Database;
 
@@ -30,27 +29,27 @@ namespace ForceField.Controller {
 			}
 		}
 		internal override void Update() {
-			IDbCommand cmd=null;
+			SqlCommand cmd=null;
 			switch(modification) {				
 				case FFModification.Inserted:                                        
 					cmd=Controller.cmdInsertRole;					
-					((SqlCommand)cmd).Parameters["@name"].Value=name;
-					((SqlCommand)cmd).Parameters["@description"].Value=description;
-					((SqlCommand)cmd).Parameters["@internal"].Value=false;
+					cmd.Parameters["@name"].Value=name;
+					cmd.Parameters["@description"].Value=description;
+					cmd.Parameters["@internal"].Value=false;
 					break;
 				case FFModification.Deleted:					
 					if(id==0) {
 						break;
 					}
 					cmd=Controller.cmdDeleteRole;
-					((SqlCommand)cmd).Parameters["@role_id"].Value=id;
+					cmd.Parameters["@role_id"].Value=id;
 					break;
 				case FFModification.Updated:                    
 					cmd=Controller.cmdUpdateRole;					
-					((SqlCommand)cmd).Parameters["@role_id"].Value=id;
-					((SqlCommand)cmd).Parameters["@name"].Value=name;
-					((SqlCommand)cmd).Parameters["@description"].Value=description;
-					((SqlCommand)cmd).Parameters["@internal"].Value=false;
+					cmd.Parameters["@role_id"].Value=id;
+					cmd.Parameters["@name"].Value=name;
+					cmd.Parameters["@description"].Value=description;
+					cmd.Parameters["@internal"].Value=false;
 					break;
 			}
 			if(cmd!=null) {
@@ -58,7 +57,7 @@ namespace ForceField.Controller {
 				using(new DbOpen(Controller.Manager.Connection)) {
 					cmd.ExecuteNonQuery();
 				}
-				id=Convert.ToInt32(((SqlCommand)cmd).Parameters["@role_id"].Value);
+				id=Convert.ToInt32(cmd.Parameters["@role_id"].Value);
 			}		
 			base.Update();
 		}	
