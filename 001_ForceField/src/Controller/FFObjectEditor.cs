@@ -58,7 +58,7 @@ namespace ForceField.Controller {
 				_parent_id=(_parent!=null)?_parent.Id:-1;
 				Modification=FFModification.Updated;
 				
-				// the root object's editor is kept first
+				// a new parent is written first, so this object gets its id
 				if(_parent!=null&&_parent.Id==0) {
 					Controller.Editors.Remove(_parent);
 					Controller.Editors.Insert(0,_parent);					
@@ -87,7 +87,7 @@ namespace ForceField.Controller {
 					break;
 				case FFModification.Deleted:					
 					if(id==0) {
-						// this is a root object and can not be deleted
+						// not stored in the database; nothing to delete
 						break;
 					}
 					cmd=Controller.cmdDeleteObject;

@@ -47,7 +47,7 @@ namespace ForceField.Controller {
 					break;
 				case FFModification.Deleted:					
 					if(id==0) {
-						// this is a root person and can not be deleted
+						// not stored in the database; nothing to delete
 						break;
 					}
 					cmd=Controller.cmdDeletePerson;

@@ -375,9 +375,9 @@ namespace ForceField.Controller
 		}
 
 		/// <summary>
-		/// This holds one editor per loaded or created item. The shown code only adds to this list
-		/// and never removes from it, so an editor handed out stays the same instance until the
-		/// controller is dropped.
+		/// This holds one editor per loaded or created item, so an editor handed out stays the same
+		/// instance until the controller is dropped. Only a new editor that is deleted before it
+		/// is written leaves the list.
 		/// </summary>
 		internal ArrayList Editors;
 
