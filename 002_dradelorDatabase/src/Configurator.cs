@@ -34,23 +34,23 @@ namespace dradelor.Database
 			System.Collections.Specialized.ListDictionary connections = conf.Connections;
 			ConnectionInfo defaultConn = null;
 
-			for (XmlNode confirmNode = section.FirstChild; confirmNode != null; confirmNode = confirmNode.NextSibling)
+			for (XmlNode node = section.FirstChild; node != null; node = node.NextSibling)
 			{
 				// Other nodes, such as comments or unknown elements, are skipped.
-				if (confirmNode.NodeType == XmlNodeType.Element && confirmNode.Name == "connection")
+				if (node.NodeType == XmlNodeType.Element && node.Name == "connection")
 				{
 					ConnectionInfo info = new ConnectionInfo();
 
-					info.Name = ((XmlElement)confirmNode).GetAttribute("name");
-					info.ConnectionString = ((XmlElement)confirmNode).GetAttribute("connectionString");
+					info.Name = ((XmlElement)node).GetAttribute("name");
+					info.ConnectionString = ((XmlElement)node).GetAttribute("connectionString");
 
 					// A missing "default" attribute means false; at most one connection may be
 					// default.
-					if (ToBoolean(((XmlElement)confirmNode).GetAttribute("default"), false))
+					if (ToBoolean(((XmlElement)node).GetAttribute("default"), false))
 					{
 						if (defaultConn != null)
 						{
-							throw new ConfigurationException("Default connection is already defined.", confirmNode);
+							throw new ConfigurationException("Default connection is already defined.", node);
 						}
 
 						info.IsDefault = true;
@@ -63,7 +63,7 @@ namespace dradelor.Database
 
 					// GetAttribute returns "" when the attribute is absent, so that case defaults
 					// to SqlConnection.
-					string connectionType = ((XmlElement)confirmNode).GetAttribute("connectionType");
+					string connectionType = ((XmlElement)node).GetAttribute("connectionType");
 					if (connectionType != "")
 					{
 						// A full type name is tried first; the short names "SqlConnection" and
@@ -97,7 +97,7 @@ namespace dradelor.Database
 					}
 					catch (ArgumentException)
 					{
-						throw new ConfigurationException(string.Format("Connection with name \"{0}\" is already defined.", info.Name), confirmNode);
+						throw new ConfigurationException(string.Format("Connection with name \"{0}\" is already defined.", info.Name), node);
 					}
 				}
 			}
